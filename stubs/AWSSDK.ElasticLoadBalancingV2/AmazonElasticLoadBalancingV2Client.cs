@@ -85,15 +85,7 @@ namespace Amazon.ElasticLoadBalancingV2
 
         public Task<DescribeListenersResponse> DescribeListenersAsync(DescribeListenersRequest request)
         {
-            return Answer(() =>
-            {
-                if (!_loadBalancers.Any(l => l.LoadBalancerArn == request.LoadBalancerArn))
-                {
-                    throw Error("LoadBalancerNotFound", $"Load balancer '{request.LoadBalancerArn}' not found");
-                }
-
-                return new DescribeListenersResponse { Listeners = Rules.Keys.Where(l => l.LoadBalancerArn == request.LoadBalancerArn).ToList() };
-            });
+            return Answer(() => new DescribeListenersResponse { Listeners = Rules.Keys.Where(l => l.LoadBalancerArn == request.LoadBalancerArn).ToList() });
         }
 
         public Task<DescribeRulesResponse> DescribeRulesAsync(DescribeRulesRequest request)

@@ -93,6 +93,7 @@ namespace Sellerix.AWS.Balancer
                     Values = new List<string>(new[] { InstanceId }),
                 };
 
+                var freePriorities = Enumerable.Range(2, 49998).Except(describeRulesResponse.Rules.Select(rule => int.TryParse(rule.Priority, out var priority) ? priority : 0)).ToList();
                 var createRuleRequest = new CreateRuleRequest
                 {
                     Actions = new List<Amazon.ElasticLoadBalancingV2.Model.Action>
@@ -112,7 +113,7 @@ namespace Sellerix.AWS.Balancer
                         },
                     },
                     ListenerArn = listenerArn,
-                    Priority = new System.Random().Next(2, 50000)
+                    Priority = freePriorities[new System.Random().Next(freePriorities.Count)]
                 };
 
                 var createRulesResponse = await client.CreateRuleAsync(createRuleRequest);

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Sellerix.AWS.Balancer.Tests
 {
-    // Run under stubs/run: instance i-0123456789abcdef0, load balancer "web".
+    // Run under stubs/run: instance i-0123456789abcdef0, load balancers "web" and "api".
     public class AWSBalancerClientTests
     {
         private const string InstanceId = "i-0123456789abcdef0";
@@ -59,6 +59,16 @@ namespace Sellerix.AWS.Balancer.Tests
             {
                 var rules = await elb.DescribeRulesAsync(new DescribeRulesRequest { ListenerArn = await client.GetListenersArnAsync() });
                 Assert.Equal(2, rules.Rules.Count);
+
+                // Every priority but 49999 is taken on api's listener, so the rule must take that one.
+                var api = new AWSBalancerClient(new Config { AwsLoadBalancerName = "api" });
+                var apiListenerArn = await api.GetListenersArnAsync();
+                for (var priority = 2; priority < 49999; priority++)
+                {
+                    await elb.CreateRuleAsync(new CreateRuleRequest { ListenerArn = apiListenerArn, Priority = priority, Actions = rules.Rules[0].Actions });
+                }
+
+                Assert.Equal("49999", (await api.CreateHttpHeaderRuleAsync()).Priority);
             }
         }
     }

@@ -192,12 +192,12 @@ namespace Sellerix.AWS.Balancer
         {
             using (var client = ElbInit(_balancerConfig))
             {
-                var decribeLoadBalancerRequest = new DescribeLoadBalancersRequest
+                var describeLoadBalancerRequest = new DescribeLoadBalancersRequest
                 {
                     Names = new List<string>(new[] { _balancerConfig.AwsLoadBalancerName }),
                 };
 
-                var describeLoadBalancerResponse = await client.DescribeLoadBalancersAsync(decribeLoadBalancerRequest);
+                var describeLoadBalancerResponse = await client.DescribeLoadBalancersAsync(describeLoadBalancerRequest);
                 if (describeLoadBalancerResponse.HttpStatusCode != HttpStatusCode.OK)
                 {
                     Log.Error($"Failed to describe LoadBalancers - Http status code: {describeLoadBalancerResponse.HttpStatusCode}.");

@@ -101,7 +101,7 @@ namespace Sellerix.AWS.Balancer
                         new Amazon.ElasticLoadBalancingV2.Model.Action
                         {
                             TargetGroupArn = targetGroupArn,
-                            Type = (ActionTypeEnum)_balancerConfig.AwsActionType,
+                            Type = _balancerConfig.AwsActionType,
                         },
                     },
                     Conditions = new List<RuleCondition>
